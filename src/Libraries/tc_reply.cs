@@ -1,0 +1,20 @@
+public enum tc_reply
+{
+    Ret_TC_NotSet,
+    Ret_TC_Ok,
+    Ret_TC_NoInstance,
+    Ret_TC_GlobalLockTimeout,
+    Ret_TC_InvaldDevNum,
+    Ret_TC_DeInitGlobalLockTimeout,
+    Ret_TC_CancelLockTimeout,
+    Ret_TC_OutOfBounds,
+    Ret_TC_InvalidThread,
+    Ret_TC_InstanceLockTimeout,
+    Ret_TC_InstanceAlreadyRegistered,
+    Ret_TC_InstanceNotRegistered,
+    Ret_TC_InstanceCloseLockTimeout,
+    Ret_TC_ForcedExit,
+    Ret_TC_OpenForceFailure,
+    Ret_TC_OpenForceLockTimeout,
+    Ret_TC_OpenForceTimeout
+}
