@@ -733,7 +733,7 @@ public partial class ThreadControl : IDisposable
             {
                 lock_local = ThreadControl.instance.locks[index - 1];
             }
-            if (!Monitor.TryEnter(lock_local, ThreadControl.TC_CLOSE_SETUP_TIMEOUT_S))
+            if (!Monitor.TryEnter(lock_local, ThreadControl.TC_CLOSE_SETUP_TIMEOUT_S * 1000))
             {
                 return tc_reply.Ret_TC_InstanceCloseLockTimeout;
             }
@@ -808,7 +808,7 @@ public partial class ThreadControl : IDisposable
 
             if (!time_exceeded)
             {
-                if (!Monitor.TryEnter(lock_local, ThreadControl.TC_CLOSE_SETUP_TIMEOUT_S))
+                if (!Monitor.TryEnter(lock_local, ThreadControl.TC_CLOSE_SETUP_TIMEOUT_S * 1000))
                 {
                     return tc_reply.Ret_TC_InstanceCloseLockTimeout;
                 }

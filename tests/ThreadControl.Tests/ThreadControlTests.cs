@@ -125,6 +125,18 @@ public class ThreadControlTests : IDisposable
         Assert.Equal(tc_reply.Ret_TC_Ok, ThreadControl.Initialize(2));
         Thread thread_1 = this.DeviceThread(1);
         Thread thread_2 = this.DeviceThread(2);
+        object lock_1 = null;
+        this.tc.GetLockRef(1, ref lock_1);
+        ManualResetEvent held = new ManualResetEvent(false);
+        new Thread(() =>
+        {
+            lock (lock_1)
+            {
+                held.Set();
+                Thread.Sleep(200);
+            }
+        }).Start();
+        held.WaitOne();
 
         Stopwatch stopwatch = Stopwatch.StartNew();
         Assert.Equal(tc_reply.Ret_TC_Ok, ThreadControl.DeInitialize());
