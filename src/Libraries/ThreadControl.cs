@@ -667,7 +667,7 @@ public partial class ThreadControl : IDisposable
                         time_exceeded = true;
                         break;
                     }
-                    Module1.Sleep(10u);
+                    Thread.Sleep(10);
                 }
                 while (reqIsTrue);
 
@@ -802,7 +802,7 @@ public partial class ThreadControl : IDisposable
                     time_exceeded = true;
                     break;
                 }
-                Module1.Sleep(10u);
+                Thread.Sleep(10);
             }
             while (reqIsTrue || (aliveIsTrue || !exitIsFalse));
 
@@ -965,7 +965,7 @@ public partial class ThreadControl : IDisposable
                     {
                         break;
                     }
-                    Module1.Sleep(10u);
+                    Thread.Sleep(10);
                 }
                 while (thread_local.IsAlive);
             }
@@ -1057,7 +1057,7 @@ public partial class ThreadControl : IDisposable
                     break;
                 }
 
-                Module1.Sleep(10u);
+                Thread.Sleep(10);
             }
             while (reqIsTrue);
 
@@ -1105,7 +1105,7 @@ public partial class ThreadControl : IDisposable
                     time_exceeded = true;
                     break;
                 }
-                Module1.Sleep(10u);
+                Thread.Sleep(10);
             }
             while (reqIsTrue);
 

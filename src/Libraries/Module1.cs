@@ -1,9 +1,0 @@
-using System.Threading;
-
-public static class Module1
-{
-    public static void Sleep(uint milliseconds)
-    {
-        Thread.Sleep((int)milliseconds);
-    }
-}
