@@ -70,20 +70,20 @@ public partial class ThreadControl : IDisposable
     {
         this.globalLock = new object();
         this.cancelLock = new object();
-        this.locks = new object[8];
-        this.requests = new bool[8];
-        this.stops = new bool[8];
-        this.enabled = new bool[8];
-        this.init = new bool[8];
-        this.threads = new Thread[8];
-        this.exitStatus = new bool[8];
-        this.funcData = new ThreadControl.FuncCall[8];
-        this.printStringResult = new bool[8];
-        this.fn_replies = new tc_reply[8];
+        this.locks = new object[ThreadControl.MAX_DEVICES];
+        this.requests = new bool[ThreadControl.MAX_DEVICES];
+        this.stops = new bool[ThreadControl.MAX_DEVICES];
+        this.enabled = new bool[ThreadControl.MAX_DEVICES];
+        this.init = new bool[ThreadControl.MAX_DEVICES];
+        this.threads = new Thread[ThreadControl.MAX_DEVICES];
+        this.exitStatus = new bool[ThreadControl.MAX_DEVICES];
+        this.funcData = new ThreadControl.FuncCall[ThreadControl.MAX_DEVICES];
+        this.printStringResult = new bool[ThreadControl.MAX_DEVICES];
+        this.fn_replies = new tc_reply[ThreadControl.MAX_DEVICES];
         this.dev_index = (-1);
 
         int i;
-        for (i = 0; i < 8; i++)
+        for (i = 0; i < ThreadControl.MAX_DEVICES; i++)
         {
             this.locks[i] = new object();
             this.requests[i] = false;
@@ -114,7 +114,7 @@ public partial class ThreadControl : IDisposable
             (this.cancelLock as IDisposable)?.Dispose();
             this.cancelLock = null;
 
-            for (i = 0; i < 8; i++)
+            for (i = 0; i < ThreadControl.MAX_DEVICES; i++)
             {
                 (this.locks[i] as IDisposable)?.Dispose();
                 this.locks[i] = null;
@@ -189,7 +189,7 @@ public partial class ThreadControl : IDisposable
 
             if (res > 0)
             {
-                ThreadControl.instance.dev_index = 0;
+                ThreadControl.instance.dev_index = ThreadControl.SEL_ALL_DEVICES;
             }
             else
             {
@@ -560,7 +560,7 @@ public partial class ThreadControl : IDisposable
     {
         if (ThreadControl.datastructures_initialized)
         {
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < ThreadControl.MAX_DEVICES; i++)
             {
                 (this.locks[i] as IDisposable)?.Dispose();
                 this.locks[i] = null;
