@@ -80,7 +80,7 @@ public partial class ThreadControl : IDisposable
         this.funcData = new ThreadControl.FuncCall[ThreadControl.MAX_DEVICES];
         this.printStringResult = new bool[ThreadControl.MAX_DEVICES];
         this.fn_replies = new tc_reply[ThreadControl.MAX_DEVICES];
-        this.dev_index = (-1);
+        this.dev_index = -1;
 
         int i;
         for (i = 0; i < ThreadControl.MAX_DEVICES; i++)
@@ -144,8 +144,7 @@ public partial class ThreadControl : IDisposable
             ThreadControl.instance = new ThreadControl();
         }
 
-        ThreadControl retVal_local = ThreadControl.instance;
-        retVal = retVal_local;
+        retVal = ThreadControl.instance;
         return tc_reply.Ret_TC_Ok;
     }
 
@@ -158,8 +157,7 @@ public partial class ThreadControl : IDisposable
             return tc_reply.Ret_TC_NoInstance;
         }
 
-        res = ThreadControl.TC_INIT_TIMEOUT_MS;
-        if (!Monitor.TryEnter(ThreadControl.instance.globalLock, res))
+        if (!Monitor.TryEnter(ThreadControl.instance.globalLock, ThreadControl.TC_INIT_TIMEOUT_MS))
         {
             return tc_reply.Ret_TC_GlobalLockTimeout;
         }
@@ -215,8 +213,7 @@ public partial class ThreadControl : IDisposable
 
         int index;
 
-        int timeout = ThreadControl.TC_INIT_TIMEOUT_MS;
-        if (!Monitor.TryEnter(ThreadControl.instance.globalLock, timeout))
+        if (!Monitor.TryEnter(ThreadControl.instance.globalLock, ThreadControl.TC_INIT_TIMEOUT_MS))
         {
             return tc_reply.Ret_TC_DeInitGlobalLockTimeout;
         }
@@ -268,8 +265,7 @@ public partial class ThreadControl : IDisposable
 
     public tc_reply SetGracefulCancelFlag([MarshalAs(UnmanagedType.U1)] bool value)
     {
-        int timeout = ThreadControl.TC_REQUEST_LOCK_TIMEOUT_MS;
-        if (!Monitor.TryEnter(this.cancelLock, timeout))
+        if (!Monitor.TryEnter(this.cancelLock, ThreadControl.TC_REQUEST_LOCK_TIMEOUT_MS))
         {
             return tc_reply.Ret_TC_CancelLockTimeout;
         }
@@ -281,8 +277,7 @@ public partial class ThreadControl : IDisposable
 
     public unsafe tc_reply GetGracefulCancelFlag(bool* value)
     {
-        int timeout = ThreadControl.TC_REQUEST_LOCK_TIMEOUT_MS;
-        if (!Monitor.TryEnter(this.cancelLock, timeout))
+        if (!Monitor.TryEnter(this.cancelLock, ThreadControl.TC_REQUEST_LOCK_TIMEOUT_MS))
         {
             return tc_reply.Ret_TC_CancelLockTimeout;
         }
@@ -316,7 +311,7 @@ public partial class ThreadControl : IDisposable
 
     public tc_reply GetLockRef(int index, ref object retVal)
     {
-        index += -1;
+        index -= 1;
 
         if (0 <= index && index <= ThreadControl.MAX_DEVICES - 1)
         {
@@ -329,7 +324,7 @@ public partial class ThreadControl : IDisposable
 
     public tc_reply CreateNewLockObject(int index)
     {
-        index += -1;
+        index -= 1;
 
         if (0 <= index && index <= ThreadControl.MAX_DEVICES - 1)
         {
@@ -342,7 +337,7 @@ public partial class ThreadControl : IDisposable
 
     public unsafe tc_reply GetStop(int index, bool* retVal)
     {
-        index += -1;
+        index -= 1;
 
         if (0 <= index && index <= ThreadControl.MAX_DEVICES - 1)
         {
@@ -355,7 +350,7 @@ public partial class ThreadControl : IDisposable
 
     public tc_reply SetStop(int index, [MarshalAs(UnmanagedType.U1)] bool val)
     {
-        index += -1;
+        index -= 1;
 
         if (0 <= index && index <= ThreadControl.MAX_DEVICES - 1)
         {
@@ -368,7 +363,7 @@ public partial class ThreadControl : IDisposable
 
     public unsafe tc_reply GetRequest(int index, bool* retVal)
     {
-        index += -1;
+        index -= 1;
 
         if (0 <= index && index <= ThreadControl.MAX_DEVICES - 1)
         {
@@ -381,7 +376,7 @@ public partial class ThreadControl : IDisposable
 
     public tc_reply SetRequest(int index, [MarshalAs(UnmanagedType.U1)] bool val)
     {
-        index += -1;
+        index -= 1;
 
         if (0 <= index && index <= ThreadControl.MAX_DEVICES - 1)
         {
@@ -394,7 +389,7 @@ public partial class ThreadControl : IDisposable
 
     public unsafe tc_reply GetExitStatus(int index, bool* retVal)
     {
-        index += -1;
+        index -= 1;
 
         if (0 <= index && index <= ThreadControl.MAX_DEVICES - 1)
         {
@@ -407,7 +402,7 @@ public partial class ThreadControl : IDisposable
 
     public tc_reply SetExitStatus(int index, [MarshalAs(UnmanagedType.U1)] bool val)
     {
-        index += -1;
+        index -= 1;
 
         if (0 <= index && index <= ThreadControl.MAX_DEVICES - 1)
         {
@@ -420,7 +415,7 @@ public partial class ThreadControl : IDisposable
 
     public tc_reply GetFuncData(int index, ref ThreadControl.FuncCall retVal)
     {
-        index += -1;
+        index -= 1;
 
         if (0 <= index && index <= ThreadControl.MAX_DEVICES - 1)
         {
@@ -433,7 +428,7 @@ public partial class ThreadControl : IDisposable
 
     public unsafe tc_reply GetEnabled(int index, bool* retVal)
     {
-        index += -1;
+        index -= 1;
 
         if (0 <= index && index <= ThreadControl.MAX_DEVICES - 1)
         {
@@ -446,7 +441,7 @@ public partial class ThreadControl : IDisposable
 
     public tc_reply SetEnabled(int index, [MarshalAs(UnmanagedType.U1)] bool val)
     {
-        index += -1;
+        index -= 1;
 
         if (0 <= index && index <= ThreadControl.MAX_DEVICES - 1)
         {
@@ -459,7 +454,7 @@ public partial class ThreadControl : IDisposable
 
     public unsafe tc_reply GetInit(int index, bool* retVal)
     {
-        index += -1;
+        index -= 1;
 
         if (0 <= index && index <= ThreadControl.MAX_DEVICES - 1)
         {
@@ -472,7 +467,7 @@ public partial class ThreadControl : IDisposable
 
     public tc_reply SetInit(int index, [MarshalAs(UnmanagedType.U1)] bool val)
     {
-        index += -1;
+        index -= 1;
 
         if (0 <= index && index <= ThreadControl.MAX_DEVICES - 1)
         {
@@ -485,7 +480,7 @@ public partial class ThreadControl : IDisposable
 
     public tc_reply SetThread(int index, Thread tr)
     {
-        index += -1;
+        index -= 1;
 
         if (0 <= index && index <= ThreadControl.MAX_DEVICES - 1)
         {
@@ -503,7 +498,7 @@ public partial class ThreadControl : IDisposable
 
     public tc_reply GetThread(int index, ref Thread retVal)
     {
-        index += -1;
+        index -= 1;
 
         if (0 <= index && index <= ThreadControl.MAX_DEVICES - 1)
         {
@@ -516,7 +511,7 @@ public partial class ThreadControl : IDisposable
 
     public unsafe tc_reply GetPrintStringResult(int index, bool* retVal)
     {
-        index += -1;
+        index -= 1;
 
         if (0 <= index && index <= ThreadControl.MAX_DEVICES - 1)
         {
@@ -529,7 +524,7 @@ public partial class ThreadControl : IDisposable
 
     public tc_reply SetPrintStringResult(int index, [MarshalAs(UnmanagedType.U1)] bool val)
     {
-        index += -1;
+        index -= 1;
 
         if (0 <= index && index <= ThreadControl.MAX_DEVICES - 1)
         {
@@ -570,7 +565,7 @@ public partial class ThreadControl : IDisposable
             }
 
             ThreadControl.datastructures_initialized = false;
-            this.dev_index = (-1);
+            this.dev_index = -1;
         }
     }
 
