@@ -150,7 +150,7 @@ public partial class ThreadControl : IDisposable
 
     public static tc_reply Initialize(int maxDevices)
     {
-        int i, res;
+        int i, opened_count;
 
         if (ThreadControl.GetInstance(ref ThreadControl.instance) != tc_reply.Ret_TC_Ok)
         {
@@ -169,7 +169,7 @@ public partial class ThreadControl : IDisposable
                 ThreadControl.nolock_DeInitialize();
             }
 
-            res = 0;
+            opened_count = 0;
             for (i = 1; i <= maxDevices; i++)
             {
                 if (instance.Local_OpenInstance(i) == tc_reply.Ret_TC_Ok)
@@ -179,13 +179,13 @@ public partial class ThreadControl : IDisposable
                         ThreadControl.instance.dev_index = i;
                     }
 
-                    res++;
+                    opened_count++;
                     global_max_devices = i;
                     ThreadControl.instances_initialized = true;
                 }
             }
 
-            if (res > 0)
+            if (opened_count > 0)
             {
                 ThreadControl.instance.dev_index = ThreadControl.SEL_ALL_DEVICES;
             }
@@ -645,26 +645,26 @@ public partial class ThreadControl : IDisposable
                 DateTime startTime = DateTime.Now;
                 DateTime endTime;
                 TimeSpan timeElapsed;
-                bool reqIsTrue = false;
+                bool request_local = false;
                 bool time_exceeded = false;
                 do
                 {
                     if (ThreadControl.instance != null && (0 <= index - 1 && index - 1 <= ThreadControl.MAX_DEVICES - 1))
                     {
-                        reqIsTrue = ThreadControl.instance.requests[index - 1];
+                        request_local = ThreadControl.instance.requests[index - 1];
                     }
 
                     endTime = DateTime.Now;
                     timeElapsed = endTime.Subtract(startTime);
 
-                    if (timeElapsed.TotalSeconds >= ThreadControl.TC_OPEN_THREAD_SETUP_TIMEOUT_S && reqIsTrue)
+                    if (timeElapsed.TotalSeconds >= ThreadControl.TC_OPEN_THREAD_SETUP_TIMEOUT_S && request_local)
                     {
                         time_exceeded = true;
                         break;
                     }
                     Thread.Sleep(10);
                 }
-                while (reqIsTrue);
+                while (request_local);
 
                 if (!time_exceeded)
                 {
@@ -770,36 +770,36 @@ public partial class ThreadControl : IDisposable
                 thread_local = ThreadControl.instance.threads[index - 1];
             }
 
-            bool reqIsTrue = true;
-            bool aliveIsTrue = true;
-            bool exitIsFalse = true;
+            bool request_local = true;
+            bool alive_local = true;
+            bool exit_status_local = true;
             bool time_exceeded = false;
 
             do
             {
                 if (ThreadControl.instance != null && (0 <= index - 1 && index - 1 <= ThreadControl.MAX_DEVICES - 1))
                 {
-                    reqIsTrue = ThreadControl.instance.requests[index - 1];
+                    request_local = ThreadControl.instance.requests[index - 1];
                 }
 
-                aliveIsTrue = thread_local.IsAlive;
+                alive_local = thread_local.IsAlive;
 
                 if (ThreadControl.instance != null && (0 <= index - 1 && index - 1 <= ThreadControl.MAX_DEVICES - 1))
                 {
-                    exitIsFalse = ThreadControl.instance.exitStatus[index - 1];
+                    exit_status_local = ThreadControl.instance.exitStatus[index - 1];
                 }
 
                 endTime = DateTime.Now;
                 timeElapsed = endTime.Subtract(startTime);
 
-                if (timeElapsed.TotalSeconds >= 60.0 && (reqIsTrue || aliveIsTrue || !exitIsFalse))
+                if (timeElapsed.TotalSeconds >= 60.0 && (request_local || alive_local || !exit_status_local))
                 {
                     time_exceeded = true;
                     break;
                 }
                 Thread.Sleep(10);
             }
-            while (reqIsTrue || (aliveIsTrue || !exitIsFalse));
+            while (request_local || (alive_local || !exit_status_local));
 
             if (!time_exceeded)
             {
@@ -1033,20 +1033,20 @@ public partial class ThreadControl : IDisposable
             Monitor.Pulse(lock_local);
             Monitor.Exit(lock_local);
 
-            bool reqIsTrue = false;
+            bool request_local = false;
             bool time_exceeded = false;
             startTime = DateTime.Now;
             do
             {
                 if (ThreadControl.instance != null && (0 <= index - 1 && index - 1 <= ThreadControl.MAX_DEVICES - 1))
                 {
-                    reqIsTrue = ThreadControl.instance.requests[index - 1];
+                    request_local = ThreadControl.instance.requests[index - 1];
                 }
 
                 endTime = DateTime.Now;
 
                 timeElapsed = endTime.Subtract(startTime);
-                if (timeElapsed.TotalSeconds >= ThreadControl.TC_OPEN_THREAD_SETUP_TIMEOUT_S && reqIsTrue)
+                if (timeElapsed.TotalSeconds >= ThreadControl.TC_OPEN_THREAD_SETUP_TIMEOUT_S && request_local)
                 {
                     time_exceeded = true;
                     break;
@@ -1054,7 +1054,7 @@ public partial class ThreadControl : IDisposable
 
                 Thread.Sleep(10);
             }
-            while (reqIsTrue);
+            while (request_local);
 
             if (time_exceeded)
             {
@@ -1090,19 +1090,19 @@ public partial class ThreadControl : IDisposable
             {
                 if (ThreadControl.instance != null && (0 <= index - 1 && index - 1 <= ThreadControl.MAX_DEVICES - 1))
                 {
-                    reqIsTrue = ThreadControl.instance.requests[index - 1];
+                    request_local = ThreadControl.instance.requests[index - 1];
                 }
 
                 endTime = DateTime.Now;
                 timeElapsed = endTime.Subtract(startTime);
-                if (timeElapsed.TotalSeconds >= ThreadControl.TC_OPEN_THREAD_SETUP_TIMEOUT_S && reqIsTrue)
+                if (timeElapsed.TotalSeconds >= ThreadControl.TC_OPEN_THREAD_SETUP_TIMEOUT_S && request_local)
                 {
                     time_exceeded = true;
                     break;
                 }
                 Thread.Sleep(10);
             }
-            while (reqIsTrue);
+            while (request_local);
 
             tc_reply retVal = fc.result;
 
